@@ -1,0 +1,12 @@
+using GalbeRia.ServiceInterface.Organizations;
+using Fennedor.Client;
+
+namespace GalbeRia.ServiceInterface.Accounts;
+
+public interface IAccountImporter
+{
+    /// <summary>
+    /// Creates or updates the local account for one user key from the hosted service.
+    /// </summary>
+    Account ImportAccount(Organization organization, Keys userKey);
+}
