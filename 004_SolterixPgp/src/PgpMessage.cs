@@ -192,7 +192,7 @@ namespace Solterix.Pgp
             {
                 _onePassSignatures.Add(
                     onePassSignatureList[
-                        0]);
+                        i]);
             }
         }
 

@@ -1,0 +1,53 @@
+// Stand-in of ServiceStack's service contracts (ServiceStack itself is not served here):
+// the attributes and marker interfaces that request DTOs carry.
+using System;
+
+namespace ServiceStack
+{
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public class RouteAttribute : Attribute
+    {
+        public RouteAttribute(string path) : this(path, null) { }
+
+        public RouteAttribute(string path, string verbs)
+        {
+            Path = path;
+            Verbs = verbs;
+        }
+
+        public string Path { get; set; }
+        public string Verbs { get; set; }
+        public string Summary { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Class, AllowMultiple = true)]
+    public class ApiMemberAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string DataType { get; set; }
+        public string ParameterType { get; set; }
+        public bool IsRequired { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Class, AllowMultiple = true)]
+    public class ValidateAttribute : Attribute
+    {
+        public ValidateAttribute() { }
+        public ValidateAttribute(string validator) { Validator = validator; }
+        public string Validator { get; set; }
+        public string Condition { get; set; }
+        public string ErrorCode { get; set; }
+        public string Message { get; set; }
+    }
+
+    public interface IReturn { }
+    public interface IReturn<T> : IReturn { }
+    public interface IReturnVoid : IReturn { }
+    public interface IVerb { }
+    public interface IGet : IVerb { }
+    public interface IPost : IVerb { }
+    public interface IPut : IVerb { }
+    public interface IDelete : IVerb { }
+    public interface IPatch : IVerb { }
+}
