@@ -51,3 +51,19 @@ namespace ServiceStack
     public interface IDelete : IVerb { }
     public interface IPatch : IVerb { }
 }
+
+namespace ServiceStack
+{
+    // The error shape on the wire: {"ResponseStatus":{"ErrorCode":..,"Message":..}} with the HTTP status code.
+    public class ResponseStatus
+    {
+        public string ErrorCode { get; set; }
+        public string Message { get; set; }
+        public string StackTrace { get; set; }
+    }
+
+    public class ErrorResponse
+    {
+        public ResponseStatus ResponseStatus { get; set; }
+    }
+}
