@@ -49,11 +49,13 @@ public class AccountSynchronizer : IAccountSynchronizer
 
         // The continuation runs whether Synchronize ends normally or not, so the entry is always
         // cleared. The caller gets the continuation task, not the inner one.
-        var task = Task.Run(() => Synchronize(organization))
-            .ContinueWith(_ => { _activeTasks.TryRemove(orgId, out _); });
+        var sync = new Task(() => Synchronize(organization));
+        var task = sync.ContinueWith(_ => { _activeTasks.TryRemove(orgId, out _); });
 
-        // The entry is registered after the task has started.
+        // The entry is registered before the task starts, so a sync that ends at once still
+        // finds it to remove.
         _activeTasks.TryAdd(orgId, task);
+        sync.Start(TaskScheduler.Default);
 
         return task;
     }
