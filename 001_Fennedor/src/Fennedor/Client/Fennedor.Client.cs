@@ -544,6 +544,10 @@ namespace Fennedor.Client
         public virtual int EndOffset { get; set; }
     }
 
+    public class ApiKey
+    {
+    }
+
     /// <summary>
     /// This adds only the archive time to the full Keys shape, so archived entries keep every key
     /// field.
@@ -566,6 +570,10 @@ namespace Fennedor.Client
         public virtual decimal Price { get; set; }
     }
 
+    public class BankTransferData
+    {
+    }
+
     public class BillingAddress
     {
         public virtual string Company { get; set; }
@@ -585,6 +593,10 @@ namespace Fennedor.Client
         public virtual string Country { get; set; }
 
         public virtual string CountryCode { get; set; }
+    }
+
+    public class CompiledNotification
+    {
     }
 
     public class DeviceInfo
@@ -628,6 +640,10 @@ namespace Fennedor.Client
         public virtual string Description { get; set; }
 
         public virtual Dictionary<string, object> Data { get; set; }
+    }
+
+    public class FileMetaData
+    {
     }
 
     public class Invitation

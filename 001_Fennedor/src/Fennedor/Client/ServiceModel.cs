@@ -3,6 +3,79 @@ using ServiceStack;
 
 namespace Fennedor.Client;
 
+[Route("/registration/account", "POST")]
+public class CreateAccount : IReturnVoid, IPost
+{
+	public virtual string Address { get; set; }
+
+	public virtual string RegistrationVerifier { get; set; }
+
+	public virtual string PasswordHash { get; set; }
+
+	public virtual Keys Keys { get; set; }
+}
+
+[Route("/organization/{OrganizationId}/accounts", "POST")]
+public class CreateOrganizationAccount : IReturnVoid, IPost
+{
+	public virtual string OrganizationId { get; set; }
+
+	public virtual string Address { get; set; }
+
+	public virtual string PasswordHash { get; set; }
+
+	public virtual Keys Keys { get; set; }
+}
+
+[Route("/mailbox/mail/{Id}", "DELETE")]
+public class DeleteMail : IReturnVoid, IDelete
+{
+	public virtual string Id { get; set; }
+}
+
+[Route("/organization/{OrgId}/keys/master", "GET")]
+public class GetCurrentMasterKeys : IReturn<Keys>, IGet
+{
+	public virtual string OrgId { get; set; }
+}
+
+[Route("/organization/{OrgId}/keys/master/public", "GET")]
+public class GetCurrentMasterPublicKey : IReturn<GetCurrentMasterPublicKeyResult>, IGet
+{
+	public virtual string OrgId { get; set; }
+}
+
+public class GetCurrentMasterPublicKeyResult
+{
+	public virtual string Fingerprint { get; set; }
+
+	public virtual string Key { get; set; }
+}
+
+[Route("/mailbox/inbox", "GET")]
+public class GetInbox : PagingRequest, IReturn<PagingResponse<MailboxItem>>, IGet
+{
+}
+
+[Route("/account/keys", "GET")]
+public class GetKeys : IReturn<GetKeysResult>, IGet
+{
+}
+
+public class GetKeysResult
+{
+	public virtual Keys Keys { get; set; }
+}
+
+/// <summary>
+/// IReturn&lt;byte[]&gt; means the body is read as the raw bytes of the stored mail.
+/// </summary>
+[Route("/mailbox/mail/{Id}", "GET")]
+public class GetMail : IReturn<byte[]>, IGet
+{
+	public virtual string Id { get; set; }
+}
+
 /// <summary>
 /// ServiceStack fills {OrderId} from the property of the same name, so renaming the property breaks
 /// the URL. The same holds for every templated route in this file.

@@ -18,12 +18,14 @@ public class DetectFileFormat
     }
 
     /// <summary>
-    /// Both checks read from the same stream without rewinding, so the transport check sees only
-    /// what the PGP check left unread.
+    /// Both checks read the same stream; it is rewound after the PGP check, so the transport
+    /// check reads it from where it started.
     /// </summary>
     public static FileFormat DetectFormat(Stream stream)
     {
+        var start = stream.Position;
         if (IsFennedorSecureMail(stream)) return FileFormat.FennedorSecureMail;
+        stream.Position = start;
         if (IsFennedorTransportMail(stream)) return FileFormat.FennedorTransportMail;
         return FileFormat.Unknown;
     }
