@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using GalbeRia.ServiceInterface;
-using Solterix.Common.Models;
 using Solterix.Logging;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
