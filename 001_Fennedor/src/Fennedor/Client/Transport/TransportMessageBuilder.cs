@@ -11,6 +11,8 @@ public class TransportMessageBuilder
         // The recipient is a mailbox built from the sender key ID, not a person's address.
         message.To.Add(MailboxAddress.Parse(senderKeyId + "@smtp.securemail.example"));
         message.Subject = subject;
+        // DetectFileFormat knows a transport mail by this header.
+        message.Headers.Add("X-Fennedor-TransportMail", "1.0");
 
         var body = new BodyBuilder {
             TextBody = "This is a FENNEDOR transport message: https://www.securemail.example"
