@@ -43,7 +43,7 @@ namespace ServiceStack
         void Configure(IAppHost appHost);
     }
 
-    public abstract class ServiceStackHost : IAppHost
+    public abstract partial class ServiceStackHost : IAppHost
     {
         protected ServiceStackHost(string serviceName, params Assembly[] serviceAssemblies)
         {
@@ -91,6 +91,7 @@ namespace ServiceStack
                 .Concat(ExtraServices).Distinct();
             foreach (var serviceType in services)
                 ServiceRunner.MapService(this, endpoints, serviceType);
+            MapFeatures(endpoints, services);
         }
     }
 

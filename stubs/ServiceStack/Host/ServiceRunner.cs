@@ -75,7 +75,7 @@ namespace ServiceStack
             }
             catch (Exception e)
             {
-                await WriteError(context, e);
+                await host.HandleException(request, requestType.Name, e);
             }
         }
 
@@ -163,7 +163,7 @@ namespace ServiceStack
             }
         }
 
-        internal static async Task WriteError(HttpContext context, Exception exception)
+        internal static async Task WriteError(HttpContext context, Exception exception, object body = null)
         {
             var (status, code) = exception switch
             {
@@ -175,8 +175,8 @@ namespace ServiceStack
             var response = context.Response;
             response.StatusCode = status;
             response.ContentType = "application/json; charset=utf-8";
-            var error = new ErrorResponse { ResponseStatus = new ResponseStatus { ErrorCode = code, Message = exception.Message } };
-            await response.WriteAsync(error.ToJson());
+            body ??= new ErrorResponse { ResponseStatus = new ResponseStatus { ErrorCode = code, Message = exception.Message } };
+            await response.WriteAsync(JsonSerializer.SerializeToString(body, body.GetType()));
         }
     }
 }
