@@ -150,9 +150,8 @@ namespace Fennedor.Client
 
         public async Task<PgpPublicKey> GetPublicKey(string keyId)
         {
-            // A key id with no stored key yields a null ring here, and calling GetPublicKey on it
-            // throws.
-            return (await LookupByKeyIdAsync(keyId)).GetPublicKey();
+            // A key id with no stored key yields a null ring here, and so a null key.
+            return (await LookupByKeyIdAsync(keyId))?.GetPublicKey();
         }
 
         public async Task<PgpPublicKeyRing> LookupByUserIdAsync(string address)
@@ -570,14 +569,14 @@ namespace Fennedor.Client
                 _log.LogTrace("Use no master key");
                 if (userKey.PasswordKey != null)
                 {
-                    // This branch does not set updated, so the caller does not save this change
-                    // unless another step also reports an update.
+                    // This branch sets updated, so the caller saves the key without password key.
                     _log.LogDebug("Password key found, but no master key. Re-encrypt user key with user password and remove password key");
                     var passwordKey = FennedorKeyManagement.GetPasswordKey(username, password);
                     // The argument order is the reverse of the master-key path: the old password
                     // is the derived password key and the new one is the user password.
                     EncryptUserKeyWithNewPassword(userKey, passwordKey, userPassword);
                     userKey.PasswordKey = null;
+                    updated = true;
                 }
             }
             else
