@@ -1,5 +1,6 @@
 using GalbeRia.ServiceInterface.Organizations;
 using Fennedor.Client;
+using Organization = GalbeRia.ServiceInterface.Organizations.Organization;
 
 namespace GalbeRia.ServiceInterface.Accounts;
 

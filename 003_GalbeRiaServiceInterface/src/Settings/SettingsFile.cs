@@ -1,7 +1,7 @@
 using System.IO;
 using System.Reflection;
 using Microsoft.Extensions.Logging;
-using ServiceStack.Text;
+using ServiceStack;
 using Solterix.Logging;
 using Solterix.Pgp;
 
