@@ -27,7 +27,7 @@ public class ConfigurationInjection:IHostingStartup
             .AddJsonFile("config/appsettings.json", optional:true)
             .AddJsonFile("config/appsettings.Development.json", optional:true)
             .AddEnvironmentVariables("CONF_")
-            .AddCommandLine(Environment.GetCommandLineArgs());
+            .AddCommandLine(Environment.GetCommandLineArgs().Skip(1).ToArray());
 
         _log.LogDebug("App configuration {ClassName} done", GetType().Name);
 
