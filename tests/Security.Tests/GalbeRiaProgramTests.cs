@@ -78,7 +78,12 @@ public class GalbeRiaProgramFixture : IDisposable
             {
                 if (client.GetAsync(Url).Result.IsSuccessStatusCode) break;
             }
-            catch (AggregateException) when (waited < 60000 && !_process.HasExited) { }
+            catch (AggregateException) { }
+            if (waited > 60000 || _process.HasExited)
+            {
+                Dispose();
+                throw new InvalidOperationException("GalbeRia did not start:\n" + Output);
+            }
             Thread.Sleep(250);
         }
     }
@@ -115,7 +120,7 @@ public class GalbeRiaProgramFixture : IDisposable
 
     public void Dispose()
     {
-        _process.Kill(true);
+        if (!_process.HasExited) _process.Kill(true);
         _process.WaitForExit();
         _process.Dispose();
         Proxy?.Dispose();
