@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using Fennedor.Client;
 using GalbeRia.ServiceInterface.ApiKeys;
 using GalbeRia.ServiceInterface.Auth;
+using GalbeRia.ServiceInterface.ProxyManager;
 using GalbeRia.ServiceInterface.Settings;
 using LiteDB;
 using ServiceStack.Auth;
@@ -45,7 +46,7 @@ public class GalbeRiaProgramFixture : IDisposable
         {
             Proxy = new ForwardProxy();
             var settings = new SettingsFile(Path.Combine(Workspace, "settings.json"), null);
-            settings.Settings.ProxySettings = new HttpProxySettings { Type = HttpProxySettingsType.CustomProxy, Address = Proxy.Url };
+            settings.Settings.ProxySettings = ProxySettings("proxy-user");
             settings.Save();
 
             Directory.CreateDirectory(Path.Combine(Workspace, "db"));
@@ -87,6 +88,9 @@ public class GalbeRiaProgramFixture : IDisposable
             Thread.Sleep(250);
         }
     }
+
+    public HttpProxySettings ProxySettings(string userName) =>
+        new() { Type = HttpProxySettingsType.CustomProxy, Address = Proxy.Url, Username = userName, Password = "proxy-password" };
 
     public FennedorServerFixture Fennedor { get; }
     public ForwardProxy Proxy { get; }
@@ -135,7 +139,7 @@ public sealed class PreparedGalbeRiaProgramFixture : GalbeRiaProgramFixture
     public PreparedGalbeRiaProgramFixture() : base(true) { }
 }
 
-/// <summary>A loopback HTTP forward proxy: keeps each absolute request URL and forwards the request.</summary>
+/// <summary>A loopback HTTP forward proxy: asks for basic credentials, keeps each absolute request URL and forwards the request.</summary>
 public sealed class ForwardProxy : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
@@ -166,6 +170,11 @@ public sealed class ForwardProxy : IDisposable
                 head.Add((byte)b);
             }
             var lines = Encoding.ASCII.GetString(head.ToArray()).Split("\r\n").Where(l => l != "").ToList();
+            if (!lines.Any(l => l.StartsWith("Proxy-Authorization: Basic ", StringComparison.OrdinalIgnoreCase)))
+            {
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                return;
+            }
             var parts = lines[0].Split(' ');
             var target = new Uri(parts[1]);
             Requests.Enqueue(target.ToString());
@@ -276,6 +285,13 @@ public class GalbeRiaPreparedWorkspaceTests : IClassFixture<PreparedGalbeRiaProg
         var found = await _program.Client().GetStringAsync("/publickeys/address/" + address);
         Assert.Contains("BEGIN PGP PUBLIC KEY BLOCK", found);
         Assert.Contains(_program.Proxy.Requests, r => r.StartsWith(_program.Fennedor.Url + "/publickeys/address", StringComparison.OrdinalIgnoreCase));
+
+        // G6: the proxy check.
+        var proxyManager = new ProxyManager();
+        Assert.Equal(ConnectionStatus.Connected, await proxyManager.CheckConnection(_program.ProxySettings("proxy-user"), _program.Fennedor.Url));
+        Assert.Equal(ConnectionStatus.ProxyAuthenticationRequired, await proxyManager.CheckConnection(_program.ProxySettings(null), _program.Fennedor.Url));
+        Assert.Equal(ConnectionStatus.NotConnected, await proxyManager.CheckConnection(new HttpProxySettings { Type = HttpProxySettingsType.CustomProxy, Address = "http://127.0.0.1:1" }, _program.Fennedor.Url));
+        Assert.NotNull(proxyManager.LastErrorMessage);
 
         // G17: HTTPS serves with the certificate stored in the workspace.
         string served = null;
