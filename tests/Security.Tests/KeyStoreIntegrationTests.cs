@@ -207,19 +207,19 @@ public class KeyStoreIntegrationTests : IClassFixture<GalbeRiaFixture>
     }
 
     [Fact]
-    public void DomainSynchronizer_AddsAndRemovesDomains()
+    public async Task DomainSynchronizer_AddsAndRemovesDomains()
     {
         var domains = _f.Get<IDomainManager>();
         domains.AddDomain(new Domain { OrganizationId = _f.Organization.Id, DomainName = "stale.example" });
         var org = _f.Store.GetOrganization(GalbeRiaFixture.OrgRefId);
         lock (_f.Store.Sync) org.Domains.Add(new TrustedDomain { Id = "new", Domain = "new.gr.example", CreatedAt = DateTime.UtcNow });
 
-        _f.Get<IDomainSynchronizer>().SynchronizeDomains(_f.Organization).Wait();
+        await _f.Get<IDomainSynchronizer>().SynchronizeDomains(_f.Organization);
         Assert.Equal(new[] { GalbeRiaFixture.Domain, "new.gr.example", GalbeRiaFixture.OtherDomain }, Domains());
 
         // A second run for the organization is accepted once the first has ended.
         lock (_f.Store.Sync) org.Domains.RemoveAll(x => x.Domain == "new.gr.example");
-        _f.Get<IDomainSynchronizer>().SynchronizeDomains(_f.Organization).Wait();
+        await _f.Get<IDomainSynchronizer>().SynchronizeDomains(_f.Organization);
         Assert.Equal(new[] { GalbeRiaFixture.Domain, GalbeRiaFixture.OtherDomain }, Domains());
     }
 
