@@ -25,9 +25,9 @@ namespace ServiceStack.Host
 
 namespace ServiceStack.Configuration
 {
+    /// <summary>The host's settings; the stand-in's only kind is NetCoreAppSettings.</summary>
     public interface IAppSettings
     {
-        T Get<T>(string name, T defaultValue);
     }
 }
 
@@ -68,8 +68,6 @@ namespace ServiceStack
         public NetCoreAppSettings(IConfiguration configuration) { Configuration = configuration; }
 
         public IConfiguration Configuration { get; }
-
-        public T Get<T>(string name, T defaultValue) => Configuration.GetValue(name, defaultValue);
     }
 
     public static class DtoUtils
