@@ -56,6 +56,7 @@ public class GalbeRiaProgramFixture : IDisposable
 
             HttpsUrl = $"https://127.0.0.1:{FreePort()}";
             args.Add($"--Kestrel:Endpoints:Https:Url={HttpsUrl}");
+            args.Add("--App:Auth:SessionExpiry=3");
         }
         Url = $"http://127.0.0.1:{FreePort()}";
         args.Add($"--Kestrel:Endpoints:Http:Url={Url}");
@@ -133,7 +134,7 @@ public class GalbeRiaProgramFixture : IDisposable
     }
 }
 
-/// <summary>The program started on a workspace prepared before: proxy settings, a legacy LiteDB file; and HTTPS.</summary>
+/// <summary>The program started on a workspace prepared before: proxy settings, a legacy LiteDB file; HTTPS and a 3 s session expiry.</summary>
 public sealed class PreparedGalbeRiaProgramFixture : GalbeRiaProgramFixture
 {
     public PreparedGalbeRiaProgramFixture() : base(true) { }
@@ -270,8 +271,15 @@ public class GalbeRiaPreparedWorkspaceTests : IClassFixture<PreparedGalbeRiaProg
     public GalbeRiaPreparedWorkspaceTests(PreparedGalbeRiaProgramFixture program) { _program = program; }
 
     [Fact]
-    public async Task G6_G16_G17_ProxyAppliedLiteDbMigratedHttpsWithWorkspaceCertificate()
+    public async Task G2_G6_G16_G17_SessionExpiryProxyAppliedLiteDbMigratedHttpsWithWorkspaceCertificate()
     {
+        // G2: a session lasts the configured expiry.
+        var session = _program.Client();
+        await session.PostAsync("/auth/credentials", new StringContent("{\"UserName\":\"admin\",\"Password\":\"admin\"}", Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, (await session.GetAsync("/auth")).StatusCode);
+        await Task.Delay(3500);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await session.GetAsync("/auth")).StatusCode);
+
         // G16: the legacy LiteDB file was migrated at start and renamed.
         var db = Path.Combine(_program.Workspace, "db", "GalbeRia.db");
         Assert.False(File.Exists(db));
