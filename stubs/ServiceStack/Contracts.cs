@@ -17,28 +17,20 @@ namespace ServiceStack
 
         public string Path { get; set; }
         public string Verbs { get; set; }
-        public string Summary { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Class, AllowMultiple = true)]
     public class ApiMemberAttribute : Attribute
     {
-        public string Name { get; set; }
         public string Description { get; set; }
-        public string DataType { get; set; }
-        public string ParameterType { get; set; }
         public bool IsRequired { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Class, AllowMultiple = true)]
     public class ValidateAttribute : Attribute
     {
-        public ValidateAttribute() { }
         public ValidateAttribute(string validator) { Validator = validator; }
         public string Validator { get; set; }
-        public string Condition { get; set; }
-        public string ErrorCode { get; set; }
-        public string Message { get; set; }
     }
 
     public interface IReturn { }
@@ -49,7 +41,6 @@ namespace ServiceStack
     public interface IPost : IVerb { }
     public interface IPut : IVerb { }
     public interface IDelete : IVerb { }
-    public interface IPatch : IVerb { }
 }
 
 namespace ServiceStack
@@ -59,7 +50,6 @@ namespace ServiceStack
     {
         public string ErrorCode { get; set; }
         public string Message { get; set; }
-        public string StackTrace { get; set; }
     }
 
     public class ErrorResponse

@@ -117,7 +117,7 @@ namespace ServiceStack.OrmLite
             return cmd.ExecuteNonQuery();
         }
 
-        private static IDbCommand Command(IDbConnection db, string sql, IList<object> values)
+        internal static IDbCommand Command(IDbConnection db, string sql, IList<object> values)
         {
             var cmd = db.CreateCommand();
             cmd.CommandText = sql;

@@ -195,18 +195,7 @@ namespace ServiceStack.Auth
             return command.ExecuteScalar();
         }
 
-        private static IDbCommand Command(IDbConnection db, string sql, params object[] values)
-        {
-            var command = db.CreateCommand();
-            command.CommandText = sql;
-            for (var i = 0; i < values.Length; i++)
-            {
-                var parameter = command.CreateParameter();
-                parameter.ParameterName = "@p" + i;
-                parameter.Value = values[i] ?? DBNull.Value;
-                command.Parameters.Add(parameter);
-            }
-            return command;
-        }
+        private static IDbCommand Command(IDbConnection db, string sql, params object[] values) =>
+            ServiceStack.OrmLite.OrmLiteExtensions.Command(db, sql, values);
     }
 }

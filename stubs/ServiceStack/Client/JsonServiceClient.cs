@@ -133,7 +133,7 @@ namespace ServiceStack
         {
             var type = request.GetType();
             verb ??= request is IGet ? "GET" : request is IPut ? "PUT" : request is IDelete ? "DELETE"
-                : request is IPatch ? "PATCH" : request is IPost ? "POST" : null;
+                : request is IPost ? "POST" : null;
 
             (string Verb, string Path, HashSet<string> Used) best = default;
             foreach (var route in type.GetCustomAttributes<RouteAttribute>(true))
