@@ -144,6 +144,7 @@ namespace Security.Tests
 
             var keyless = new IFennedorRecipient[] { new FennedorRecipient("carol@example.org"), new FennedorRecipient("bob@example.com", bobRing) };
             Assert.ThrowsAny<Exception>(() => Encrypt(keyless));
+            Assert.Contains("no one time encryption key", Assert.ThrowsAny<Exception>(() => Encrypt(keyless, "  ")).Message);
             var withOtek = Encrypt(keyless, "otek-123");
             Assert.True(FennedorDecoder.GetMessageEncryptionInfo(new MemoryStream(withOtek)).HasPassprase);
 

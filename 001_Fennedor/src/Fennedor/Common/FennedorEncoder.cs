@@ -36,7 +36,7 @@ public class FennedorEncoder
         await Task.Run(() =>
         {
             // Recipients without a public key can only read the message through the one-time key.
-            if (recipients.Any(x => x.PublicKey == null) && oneTimeEncryptionKey == null)
+            if (recipients.Any(x => x.PublicKey == null) && String.IsNullOrWhiteSpace(oneTimeEncryptionKey))
             {
                 throw new Exception("Recipients without key found, but no one time encryption key was provided.");
             }
@@ -52,8 +52,6 @@ public class FennedorEncoder
 
             if (oneTimeEncryptionKey != null)
             {
-                // A whitespace-only key passes the check above but sets no password, leaving
-                // keyless recipients unable to decrypt.
                 SetPassphrase(oneTimeEncryptionKey.Trim());
             }
             _encoder.Encode(inputStream, outputStream);
