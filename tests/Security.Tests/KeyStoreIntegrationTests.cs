@@ -13,15 +13,13 @@ using GalbeRia.ServiceInterface.Domains;
 using GalbeRia.ServiceInterface.KeyStore;
 using GalbeRia.ServiceInterface.Organizations;
 using GalbeRia.ServiceInterface.Scheduler;
-using GalbeRia.ServiceInterface.Transactions;
-using GalbeRia.ServiceInterface.Workspace;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Org.BouncyCastle.Bcpg.OpenPgp;
-using ServiceStack.Data;
-using ServiceStack.OrmLite;
+using Solterix.NetCore.Modules;
 using Solterix.Pgp;
 using Xunit;
 using Organization = GalbeRia.ServiceInterface.Organizations.Organization;
@@ -31,10 +29,9 @@ namespace Security.Tests;
 
 /// <summary>
 /// The stand-in Fennedor server started on a free loopback port with a seed of one organization,
-/// and the GalbeRia service layer registered as AppServices does, on a temporary workspace/SQLite.
+/// and the GalbeRia service layer registered by the program's own modules, on a temporary workspace/SQLite.
 /// The organization is set up with its API key and its master key (GetCurrentMasterKey, stored
 /// with PrivateKeyUtility under the local secret); its trusted domains are synchronized.
-/// Subclass and override AddServices to register more (e.g. the mail encoder and decoder).
 /// </summary>
 public class GalbeRiaFixture : IDisposable
 {
@@ -68,28 +65,12 @@ public class GalbeRiaFixture : IDisposable
             ["App:FennedorApiEndpoint"] = Endpoint,
             ["App:Scheduler:Interval"] = "3600",
         }).Build();
-        var services = new ServiceCollection()
-            .AddSingleton<IConfiguration>(config)
-            .AddSingleton<IWorkspaceManager, WorkspaceManager>()
-            .AddSingleton<IDbConnectionFactory>(sp => new OrmLiteConnectionFactory(
-                Path.Combine(sp.GetRequiredService<IWorkspaceManager>().DatabasePath, "GalbeRia.sqlite"), SqliteDialect.Provider))
-            .AddSingleton<IFennedorClientFactory, FennedorClientFactory>()
-            .AddSingleton<IPrivateKeyReEncrypt, PrivateKeyUtility>()
-            .AddSingleton<IPublicKeyStore, PublicKeyStoreCache>()
-            .AddSingleton<IKeyProvider, KeyProvider>()
-            .AddSingleton<IOrganizationRepository, OrganizationRepository>()
-            .AddSingleton<IOrganizationManager, OrganizationManager>()
-            .AddSingleton<IAccountRepository, AccountRepository>()
-            .AddSingleton<IAccountManager, AccountManager>()
-            .AddSingleton<IDomainRepository, DomainRepository>()
-            .AddSingleton<IDomainManager, DomainManager>()
-            .AddSingleton<ITransactionRepository, TransactionRepository>()
-            .AddSingleton<ITransactionManager, TransactionManager>()
-            .AddSingleton<IAccountGenerator, AccountGenerator>()
-            .AddSingleton<IAccountImporter, AccountImporter>()
-            .AddSingleton<IAccountSynchronizer, AccountSynchronizer>()
-            .AddSingleton<IDomainSynchronizer, DomainSynchronizer>();
-        AddServices(services);
+        var context = new WebHostBuilderContext { Configuration = config };
+        var services = new ServiceCollection();
+        new Database().ConfigureServices(context, services);
+        new AuthRepository().Configure(services);
+        new AppServices().Configure(context, services);
+        services.AddSingleton<IConfiguration>(config);
         Services = services.BuildServiceProvider();
 
         var organizations = Get<IOrganizationManager>();
@@ -101,8 +82,6 @@ public class GalbeRiaFixture : IDisposable
             Get<IPrivateKeyReEncrypt>().ReEncryptKey(masterKeys.PgpSecretKey, MasterKeyPassword));
         Get<IDomainSynchronizer>().SynchronizeDomains(Organization).Wait();
     }
-
-    protected virtual void AddServices(IServiceCollection services) { }
 
     public T Get<T>() => Services.GetRequiredService<T>();
 

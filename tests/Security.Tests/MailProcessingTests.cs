@@ -18,19 +18,12 @@ using Xunit;
 
 namespace Security.Tests;
 
-/// <summary>GalbeRiaFixture with the mail encoder and decoder registered as AppServices does.</summary>
-public class MailProcessingFixture : GalbeRiaFixture
-{
-    protected override void AddServices(IServiceCollection services) =>
-        services.AddTransient<IMailDecoder, MailDecoder>().AddTransient<IMailEncoder, MailEncoder>();
-}
-
-public class MailProcessingTests : IClassFixture<MailProcessingFixture>
+public class MailProcessingTests : IClassFixture<GalbeRiaFixture>
 {
     private const string D = "@" + GalbeRiaFixture.Domain;
-    private readonly MailProcessingFixture _f;
+    private readonly GalbeRiaFixture _f;
 
-    public MailProcessingTests(MailProcessingFixture fixture) => _f = fixture;
+    public MailProcessingTests(GalbeRiaFixture fixture) => _f = fixture;
 
     private static byte[] Mail(string from, string to, string more = "") => Encoding.UTF8.GetBytes(
         $"From: Sender <{from}>\r\nTo: {to}\r\n{more}Subject: Quarterly\r\nMessage-Id: <q1@gr.example>\r\n\r\nNumbers inside.\r\n");
