@@ -11,7 +11,6 @@ using GalbeRia.ServiceInterface.MailProcessing;
 using GalbeRia.ServiceInterface.Transactions;
 using GalbeRia.ServiceInterface.Workspace;
 using GalbeRia.ServiceModel;
-using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
 using Solterix.Pgp;
 using Xunit;
