@@ -121,7 +121,7 @@ namespace Solterix.Pgp
                 {
                     DecodeDataStream(dataStream);
 
-                    if (pbeEncryptedData.IsIntegrityProtected() && !pbeEncryptedData.Verify())
+                    if (!pbeEncryptedData.IsIntegrityProtected() || !pbeEncryptedData.Verify())
                     {
                         throw new Exception("Message integrity check failed.");
                     }
@@ -152,7 +152,7 @@ namespace Solterix.Pgp
                 {
                     DecodeDataStream(dataStream);
 
-                    if (pgpPublicKeyEncryptedData.IsIntegrityProtected() && !pgpPublicKeyEncryptedData.Verify())
+                    if (!pgpPublicKeyEncryptedData.IsIntegrityProtected() || !pgpPublicKeyEncryptedData.Verify())
                     {
                         throw new Exception("Message integrity check failed.");
                     }

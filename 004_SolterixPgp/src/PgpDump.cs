@@ -78,6 +78,8 @@ namespace Solterix.Pgp
         private void DumpLiteralData(PgpLiteralData literalData)
         {
             Console.WriteLine("Literal Data List packet:");
+            // The content is read past, so the next packet starts where the factory reads.
+            literalData.GetDataStream().CopyTo(Stream.Null);
         }
 
         private void DumpCompressedData(PgpCompressedData compressedData)

@@ -94,13 +94,18 @@ namespace Solterix.Pgp
                 signatureGenerator.InitSign(PgpSignature.BinaryDocument, SigningKey);
 
                 PgpSignatureSubpacketGenerator signatureSubpacketGenerator = new PgpSignatureSubpacketGenerator();
-                signatureSubpacketGenerator.SetSignerUserId(false, SigningUserId);
+                // A key without user ids, such as a subkey, signs without the signer's user id.
+                if (SigningUserId != null)
+                {
+                    signatureSubpacketGenerator.SetSignerUserId(false, SigningUserId);
+                }
                 signatureGenerator.SetHashedSubpackets(signatureSubpacketGenerator.Generate());
                 signatureGenerator.GenerateOnePassVersion(false).Encode(workingStream);
             }
             
-            literalDataStream = pgpLiteralDataGenerator.Open(workingStream, PgpLiteralData.Binary, "",
-                inputStream.Length, DateTime.Now);
+            // A stream without a length, such as a pipe, is written in partial-length packets.
+            literalDataStream = inputStream.CanSeek ? pgpLiteralDataGenerator.Open(workingStream, PgpLiteralData.Binary, "",
+                inputStream.Length, DateTime.Now) : pgpLiteralDataGenerator.Open(workingStream, PgpLiteralData.Binary, "", DateTime.Now, new byte[1 << 12]);
 
             int bytesRead = 0;
             byte[] buffer = new byte[1 << 12];

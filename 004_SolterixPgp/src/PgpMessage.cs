@@ -133,14 +133,13 @@ namespace Solterix.Pgp
             IntegrityProtected = data.IsIntegrityProtected();
             _decryptedData = data;
 
-            using (Stream decryptedStream = data.GetDataStream(privateKey))
-            {
-                DecodeDataStream(decryptedStream);
+            // Left open: ProcessSignedData reads the rest of a signed message from it.
+            Stream decryptedStream = data.GetDataStream(privateKey);
+            DecodeDataStream(decryptedStream);
 
-                if (!Signed)
-                {
-                    VerifyIntegrity();
-                }
+            if (!Signed)
+            {
+                VerifyIntegrity();
             }
         }
 
@@ -149,7 +148,7 @@ namespace Solterix.Pgp
             PgpEncryptedData data = _decryptedData;
             _decryptedData = null;
 
-            if (data != null && data.IsIntegrityProtected() && !data.Verify())
+            if (data != null && (!data.IsIntegrityProtected() || !data.Verify()))
             {
                 throw new Exception("Message integrity check failed.");
             }
@@ -172,14 +171,13 @@ namespace Solterix.Pgp
             IntegrityProtected = encryptedData.IsIntegrityProtected();
             _decryptedData = encryptedData;
 
-            using (Stream decryptedStream = encryptedData.GetDataStreamUtf8(passphrase.ToCharArray()))
-            {
-                DecodeDataStream(decryptedStream);
+            // Left open: ProcessSignedData reads the rest of a signed message from it.
+            Stream decryptedStream = encryptedData.GetDataStreamUtf8(passphrase.ToCharArray());
+            DecodeDataStream(decryptedStream);
 
-                if (!Signed)
-                {
-                    VerifyIntegrity();
-                }
+            if (!Signed)
+            {
+                VerifyIntegrity();
             }
         }
 
@@ -280,10 +278,9 @@ namespace Solterix.Pgp
             Compressed = true;
             CompressionAlgorithm = compressedData.Algorithm;
 
-            using (Stream dataStream = compressedData.GetDataStream())
-            {
-                DecodeDataStream(dataStream);
-            }
+            // Left open: ProcessSignedData reads the rest of a signed message from it.
+            Stream dataStream = compressedData.GetDataStream();
+            DecodeDataStream(dataStream);
         }
     }
 }

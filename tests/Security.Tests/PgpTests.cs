@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Solterix.Pgp;
 using Xunit;
@@ -88,6 +89,25 @@ namespace Security.Tests
 
             // Only Alice holds her own key: the message to Bob does not open for her.
             Assert.ThrowsAny<Exception>(() => new PgpDecoder(Provider(Alice.Value, Alice.Value)).Decode(new MemoryStream(message), new MemoryStream()));
+
+            // A message without integrity protection is refused.
+            var unprotected = Encoder(Alice.Value);
+            unprotected.EnableIntegrityCheck = false;
+            unprotected.EncryptionKeys.Add(PgpUtils.GetEncryptionKey(Bob.Value.PublicKeyRing));
+            byte[] unprotectedMessage = Encode(unprotected, "hello bob");
+            Assert.ThrowsAny<Exception>(() => new PgpDecoder(Provider(Bob.Value, Alice.Value)).Decode(new MemoryStream(unprotectedMessage), new MemoryStream()));
+            var unprotectedPgpMessage = new PgpMessage();
+            unprotectedPgpMessage.Load(new MemoryStream(unprotectedMessage), new MemoryStream());
+            unprotectedPgpMessage.Decrypt(bobSecret.ExtractPrivateKey("pw".ToCharArray()));
+            Assert.ThrowsAny<Exception>(() => unprotectedPgpMessage.ProcessSignedData(Alice.Value.PublicKeyRing.GetPublicKey()));
+
+            // A signing subkey has no user id of its own.
+            var rsa = Generate("dave@example.com", true);
+            var subkey = rsa.SecretKeyRing.GetSecretKeys().Cast<PgpSecretKey>().Last();
+            var bySubkey = new PgpEncoder { EnableSigning = true };
+            bySubkey.SetSigningInformation(subkey, "pw");
+            bySubkey.EncryptionKeys.Add(subkey.PublicKey);
+            Assert.True(new PgpDecoder(Provider(rsa, rsa)).Decode(new MemoryStream(Encode(bySubkey, "by subkey")), new MemoryStream()).SignatureIsValid);
         }
 
         [Fact]
@@ -159,6 +179,16 @@ namespace Security.Tests
             using var ring = new MemoryStream();
             PgpUtils.SaveSecretKey(ring, Bob.Value.SecretKeyRing);
 
+            // A signed message that is not encrypted: one-pass signature, literal data, signature.
+            using var signed = new MemoryStream();
+            var signatureGenerator = new PgpSignatureGenerator(PublicKeyAlgorithmTag.ECDsa, HashAlgorithmTag.Sha256);
+            signatureGenerator.InitSign(PgpSignature.BinaryDocument, PgpUtils.GetSigningKey(Alice.Value.SecretKeyRing).ExtractPrivateKey("pw".ToCharArray()));
+            signatureGenerator.GenerateOnePassVersion(false).Encode(signed);
+            byte[] content = Encoding.UTF8.GetBytes(new string('x', 10000));
+            using (var literal = new PgpLiteralDataGenerator().Open(signed, PgpLiteralData.Binary, "", content.Length, DateTime.Now)) literal.Write(content);
+            signatureGenerator.Update(content);
+            signatureGenerator.Generate().Encode(signed);
+
             var original = Console.Out;
             var writer = new StringWriter();
             Console.SetOut(writer);
@@ -166,6 +196,7 @@ namespace Security.Tests
             {
                 new PgpDump().DumpPgpMessage(new MemoryStream(Encode(encoder, "dump me")));
                 new PgpDump().DumpPgpMessage(new MemoryStream(ring.ToArray()));
+                new PgpDump().DumpPgpMessage(new MemoryStream(signed.ToArray()));
             }
             finally
             {
@@ -177,6 +208,7 @@ namespace Security.Tests
             Assert.Contains("Integrity Protected: True", dump);
             Assert.Contains("SecretKeyRing:", dump);
             Assert.Contains("UserId: bob@example.com", dump);
+            Assert.Contains("Literal Data List packet:" + Environment.NewLine + "Signature List:", dump);
         }
     }
 }
