@@ -155,6 +155,15 @@ namespace Security.Tests
             Assert.True(verifier.SignatureValid);
             Assert.Equal(Mail, Decrypt(withOtek, new TestKeyProvider(new[] { bob }, aliceRing)).Plain);
 
+            // One encoder for two mails: the second is not encrypted to the first one's recipients or one-time key.
+            var encoder = new FennedorEncoder();
+            await encoder.EncodeAsync(new MemoryStream(Mail), new MemoryStream(), alice, keyless, "otek-123");
+            using var second = new MemoryStream();
+            await encoder.EncodeAsync(new MemoryStream(Mail), second, alice, Array.Empty<IFennedorRecipient>());
+            var secondInfo = FennedorDecoder.GetMessageEncryptionInfo(new MemoryStream(second.ToArray()));
+            Assert.False(secondInfo.HasPassprase);
+            Assert.Single(secondInfo.EncryptionKeyIds);
+
             // Files: same result through the file overloads.
             File.WriteAllBytes(PathOf("mail.eml"), Mail);
             await FennedorEncoder.EncryptFileAsync(PathOf("mail.eml"), PathOf("mail.sm"), alice, new[] { new FennedorRecipient("bob@example.com", bobRing) });

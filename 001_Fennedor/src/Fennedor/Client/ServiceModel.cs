@@ -707,8 +707,8 @@ public class Remove2FATrustedDevice : IReturnVoid, IDelete
 	public virtual string DeviceId { get; set; }
 }
 
-[Route("/v1/file-transfers/{FileTransferId}/files/{FileId}", "DELETE")]
-public class RemoveFilesFromFileTransfer : IReturnVoid, IPost
+[Route("/v1/file-transfers/{FileTransferId}/files", "DELETE")]
+public class RemoveFilesFromFileTransfer : IReturnVoid, IDelete
 {
 	/// <summary>
 	/// Each id must be non-empty for validation to pass.

@@ -20,8 +20,8 @@ public class FennedorEncoder
     }
 
     /// <summary>
-    /// The encoder keeps its keys across calls, so reusing one instance adds the keys again on each
-    /// call.
+    /// Each call starts from no keys and no password, so reusing one instance encrypts only to that
+    /// call's sender and recipients.
     /// </summary>
     public async Task EncodeAsync(string inputFilename, string outputFilename, IFennedorSender sender, IEnumerable<IFennedorRecipient> recipients, string oneTimeEncryptionKey = null)
     {
@@ -41,6 +41,8 @@ public class FennedorEncoder
                 throw new Exception("Recipients without key found, but no one time encryption key was provided.");
             }
 
+            _encoder.EncryptionKeys.Clear();
+            _encoder.EncryptionPassword = null;
             SetSignerInformation(sender.GetSecretKey(), sender.GetSecretKeyPassword());
             // The sender's own key is always added, so the sender can decrypt what was sent.
             AddEncryptionKey(sender.GetSecretKey());

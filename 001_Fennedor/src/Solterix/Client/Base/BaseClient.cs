@@ -563,9 +563,9 @@ namespace Solterix.Client.Base
 
                 OnLoggedOut();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                HandleExeption(ex);
+                // Send already handled the error.
                 throw;
             }
         }
@@ -581,9 +581,9 @@ namespace Solterix.Client.Base
 
                 OnLoggedOut();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                HandleExeption(ex);
+                // Send already handled the error.
                 throw;
             }
         }
