@@ -40,21 +40,19 @@ public class AccountSynchronizer : IAccountSynchronizer
     public Task SynchronizeAccounts(Organization organization)
     {
         var orgId = organization.Id.ToString();
-        // A second call for the same organization while a sync is in progress is rejected, not
-        // queued.
-        if (_activeTasks.ContainsKey(orgId))
-        {
-            throw new Exception("Account synchronization is already running for this organization.");
-        }
 
         // The continuation runs whether Synchronize ends normally or not, so the entry is always
         // cleared. The caller gets the continuation task, not the inner one.
         var sync = new Task(() => Synchronize(organization));
         var task = sync.ContinueWith(_ => { _activeTasks.TryRemove(orgId, out _); });
 
-        // The entry is registered before the task starts, so a sync that ends at once still
-        // finds it to remove.
-        _activeTasks.TryAdd(orgId, task);
+        // A second call for the same organization while a sync is in progress is rejected, not
+        // queued. Checking and registering is one step, before the task starts, so a sync that
+        // ends at once still finds its entry to remove.
+        if (!_activeTasks.TryAdd(orgId, task))
+        {
+            throw new Exception("Account synchronization is already running for this organization.");
+        }
         sync.Start(TaskScheduler.Default);
 
         return task;

@@ -33,14 +33,12 @@ public class DomainSynchronizer : IDomainSynchronizer
     public Task SynchronizeDomains(Organization organization)
     {
         var orgId = organization.Id.ToString();
-        if (_activeTasks.ContainsKey(orgId))
+        var sync = new Task(() => Synchronize(organization));
+        var task = sync.ContinueWith(_ => { _activeTasks.TryRemove(orgId, out _); });
+        if (!_activeTasks.TryAdd(orgId, task))
         {
             throw new Exception("Domain synchronization is already running for this organization.");
         }
-
-        var sync = new Task(() => Synchronize(organization));
-        var task = sync.ContinueWith(_ => { _activeTasks.TryRemove(orgId, out _); });
-        _activeTasks.TryAdd(orgId, task);
         sync.Start(TaskScheduler.Default);
 
         return task;
