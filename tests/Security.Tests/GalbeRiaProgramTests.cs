@@ -57,6 +57,7 @@ public class GalbeRiaProgramFixture : IDisposable
             HttpsUrl = $"https://127.0.0.1:{FreePort()}";
             args.Add($"--Kestrel:Endpoints:Https:Url={HttpsUrl}");
             args.Add("--App:Auth:SessionExpiry=3");
+            args.Add("--App:Auth:AdminPassword=prepared-secret");
         }
         Url = $"http://127.0.0.1:{FreePort()}";
         args.Add($"--Kestrel:Endpoints:Http:Url={Url}");
@@ -134,7 +135,7 @@ public class GalbeRiaProgramFixture : IDisposable
     }
 }
 
-/// <summary>The program started on a workspace prepared before: proxy settings, a legacy LiteDB file; HTTPS and a 3 s session expiry.</summary>
+/// <summary>The program started on a workspace prepared before: proxy settings, a legacy LiteDB file; HTTPS, a 3 s session expiry and another admin password.</summary>
 public sealed class PreparedGalbeRiaProgramFixture : GalbeRiaProgramFixture
 {
     public PreparedGalbeRiaProgramFixture() : base(true) { }
@@ -273,9 +274,10 @@ public class GalbeRiaPreparedWorkspaceTests : IClassFixture<PreparedGalbeRiaProg
     [Fact]
     public async Task G2_G6_G16_G17_SessionExpiryProxyAppliedLiteDbMigratedHttpsWithWorkspaceCertificate()
     {
-        // G2: a session lasts the configured expiry.
+        // G2: the admin has the configured password; a session lasts the configured expiry.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _program.Client("admin", "admin").GetAsync("/auth")).StatusCode);
         var session = _program.Client();
-        await session.PostAsync("/auth/credentials", new StringContent("{\"UserName\":\"admin\",\"Password\":\"admin\"}", Encoding.UTF8, "application/json"));
+        await session.PostAsync("/auth/credentials", new StringContent("{\"UserName\":\"admin\",\"Password\":\"prepared-secret\"}", Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.OK, (await session.GetAsync("/auth")).StatusCode);
         await Task.Delay(3500);
         Assert.Equal(HttpStatusCode.Unauthorized, (await session.GetAsync("/auth")).StatusCode);
@@ -284,7 +286,7 @@ public class GalbeRiaPreparedWorkspaceTests : IClassFixture<PreparedGalbeRiaProg
         var db = Path.Combine(_program.Workspace, "db", "GalbeRia.db");
         Assert.False(File.Exists(db));
         Assert.True(File.Exists(db + ".migrated"));
-        Assert.Contains("\"Legacy Org\"", await _program.Client("admin", "admin").GetStringAsync("/admin-ui/database/Organization"));
+        Assert.Contains("\"Legacy Org\"", await _program.Client("admin", "prepared-secret").GetStringAsync("/admin-ui/database/Organization"));
 
         // G6: a key of a user of the Fennedor service, looked up with the migrated organization's client through the proxy.
         var address = $"u{Guid.NewGuid():N}"[..12] + "@example.net";

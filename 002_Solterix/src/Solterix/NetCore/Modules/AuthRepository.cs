@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using GalbeRia.ServiceInterface.Auth;
 using Solterix.Logging;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ServiceStack;
@@ -34,18 +35,18 @@ public class AuthRepository : IHostingStartup, IConfigureAppHost
         var authRepo = appHost.Resolve<IAuthRepository>();
         authRepo.InitSchema();
         
-        // Create the admin user
-        CreateAdminUser(authRepo);
+        // Create the admin user with the password from the configuration
+        CreateAdminUser(authRepo, appHost.Resolve<IConfiguration>().GetValue<string>("App:Auth:AdminPassword"));
 
         _log.LogDebug("Register AuthFeature done.");
     }
 
-    private void CreateAdminUser(IAuthRepository authRepo)
+    private void CreateAdminUser(IAuthRepository authRepo, string password)
     {
         if (authRepo.GetUserAuthByUserName("admin") != null) return;
 
         var newAdminUser = new ServiceUser { UserName = "admin", DisplayName = "Administrator" };
-        var user = authRepo.CreateUserAuth(newAdminUser, "admin");
+        var user = authRepo.CreateUserAuth(newAdminUser, password);
         var rolesToAssign = new List<string> { RoleNames.Admin };
 
         authRepo.AssignRoles(user, rolesToAssign);

@@ -51,7 +51,7 @@ public class LiteDb : IHostingStartup
 
         _log.LogDebug("Migrate legacy database: {FileName}", sourceFilename);
 
-        var db = new LiteDB.LiteDatabase(sourceFilename);
+        using var db = new LiteDB.LiteDatabase(sourceFilename);
 
         var organizationRepository = serviceProvider.GetRequiredService<IOrganizationRepository>();
         var accountRepository = serviceProvider.GetRequiredService<IAccountRepository>();
