@@ -63,7 +63,7 @@ public class GalbeRiaProgramFixture : IDisposable
         args.Add($"--Kestrel:Endpoints:Http:Url={Url}");
 
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..", "002_Solterix", "bin", configuration, "net10.0", "GalbeRia.dll"));
+        var program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..", "GalbeRia", "bin", configuration, "net10.0", "GalbeRia.dll"));
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Workspace, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(program);
         args.ForEach(start.ArgumentList.Add);
@@ -220,7 +220,7 @@ public class GalbeRiaProgramTests : IClassFixture<GalbeRiaProgramFixture>
         Assert.Equal(HttpStatusCode.Unauthorized, (await _program.Client("admin", "wrong").GetAsync("/auth")).StatusCode);
 
         // G3: the UI root and a client-side route both answer with index.html (the UI path is relative to the program).
-        var index = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "../../../../../002_Solterix/wwwroot/index.html"));
+        var index = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "../../../../../GalbeRia/wwwroot/index.html"));
         Assert.Equal(index, await session.GetStringAsync("/"));
         Assert.Equal(index, await session.GetStringAsync("/organizations/1/accounts"));
 
