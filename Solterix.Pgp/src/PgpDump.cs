@@ -43,7 +43,7 @@ namespace Solterix.Pgp
                 }
                 else if (pgpObject is PgpExperimental)
                 {
-                    PgpExperimental(pgpObject as PgpExperimental);
+                    DumpExperimental(pgpObject as PgpExperimental);
                 }
                 else if (pgpObject is PgpPublicKeyRing)
                 {
@@ -110,7 +110,7 @@ namespace Solterix.Pgp
             Console.WriteLine(string.Format("    Integrity Protected: {0}", encryptedData.IsIntegrityProtected()));
         }
 
-        private void PgpExperimental(PgpExperimental experimentalData)
+        private void DumpExperimental(PgpExperimental experimentalData)
         {
             Console.WriteLine("Experimental Data List:");
         }
