@@ -54,8 +54,8 @@ namespace Solterix.Pgp
 
         public static string DecryptString(string message, IKeyProvider keyProvider)
         {
-            PgpDecoder manager = new PgpDecoder(keyProvider);
-            return DecryptString(message, manager);
+            PgpDecoder decoder = new PgpDecoder(keyProvider);
+            return DecryptString(message, decoder);
         }
 
         public static string DecryptString(string message, PgpDecoder decoder)
