@@ -58,8 +58,7 @@ namespace Solterix.Pgp
 
             if (pgpObject is PgpEncryptedDataList)
             {
-                PgpEncryptedDataList encryptedDataList = (PgpEncryptedDataList) pgpObject;
-                DecodeEncryptedDataList(encryptedDataList);
+                DecodeEncryptedDataList((PgpEncryptedDataList) pgpObject);
             }
             else if (pgpObject is PgpCompressedData)
             {
