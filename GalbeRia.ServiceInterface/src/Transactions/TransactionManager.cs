@@ -85,7 +85,7 @@ public class TransactionManager : ITransactionManager
             return null;
         }
 
-        var filename = Path.Combine(GetTransactionPath(transaction), fileName);
-        return File.Exists(filename) ? filename : null;
+        var mailFile = Path.Combine(GetTransactionPath(transaction), fileName);
+        return File.Exists(mailFile) ? mailFile : null;
     }
 }
