@@ -68,7 +68,7 @@ namespace Solterix.NetCore.Modules
             var config = sp.GetRequiredService<IConfiguration>();
 
             // get required settings
-            var FennedorApiEndpoint = config.GetValue<string>("App:FennedorApiEndpoint", "https://api.encryption-service.example");
+            var fennedorApiEndpoint = config.GetValue<string>("App:FennedorApiEndpoint", "https://api.encryption-service.example");
 
             // Resolving ISettings here builds the SettingsFile singleton, which needs the
             // workspace manager, so the workspace path must be usable by this point.
@@ -78,7 +78,7 @@ namespace Solterix.NetCore.Modules
             var proxyManager = sp.GetRequiredService<IProxyManager>();
 
             // configure the fennedor proxy
-            proxyManager.ApplyProxySettings(settings.Settings.ProxySettings, FennedorApiEndpoint);
+            proxyManager.ApplyProxySettings(settings.Settings.ProxySettings, fennedorApiEndpoint);
         }
 
         /// <summary>
@@ -92,11 +92,11 @@ namespace Solterix.NetCore.Modules
             // instance for the process lifetime and must handle concurrent requests.
             services
                 .AddSingleton<IWorkspaceManager, WorkspaceManager>()
-                .AddSingleton<ISettings>(services =>
+                .AddSingleton<ISettings>(sp =>
                 {
                     // The settings file lives inside the workspace, so the workspace manager is
                     // resolved first to get its path.
-                    var workspaceManager = services.GetRequiredService<IWorkspaceManager>();
+                    var workspaceManager = sp.GetRequiredService<IWorkspaceManager>();
                     var settingsFilename = Path.Combine(workspaceManager.WorkspacePath, "settings.json");
 
                     // The key is read from configuration when the singleton is first built, so
