@@ -22,8 +22,6 @@ public class Database : IHostingStartup
 
     public void ConfigureServices(WebHostBuilderContext context, IServiceCollection services)
     {
-        var workspacePath = context.Configuration.GetValue("App:WorkspacePath", "../data")!;
-
         services.AddSingleton<IDbConnectionFactory>(sp =>
         {
             var workspaceManager = sp.GetRequiredService<IWorkspaceManager>();
