@@ -93,7 +93,7 @@ namespace Fennedor.Client
 
         public event EventHandler<OneTimeEncryptionKeyNeededEventArgs> OneTimeEncryptionKeyNeeded;
 
-        private void OnPassphraseNeeded(OneTimeEncryptionKeyNeededEventArgs ea)
+        private void OnOneTimeEncryptionKeyNeeded(OneTimeEncryptionKeyNeededEventArgs ea)
         {
             OneTimeEncryptionKeyNeeded?.Invoke(this, ea);
         }
@@ -174,7 +174,7 @@ namespace Fennedor.Client
         public string GetOneTimeEncryptionKey()
         {
             var ea = new OneTimeEncryptionKeyNeededEventArgs();
-            OnPassphraseNeeded(ea);
+            OnOneTimeEncryptionKeyNeeded(ea);
             return ea.OneTimeEncryptionKey;
         }
 

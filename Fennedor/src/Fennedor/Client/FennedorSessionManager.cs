@@ -44,7 +44,7 @@ public class FennedorSessionManager : IFennedorSessionManager, IFennedorKeyProvi
     }
 
     public event EventHandler<OneTimeEncryptionKeyNeededEventArgs> OneTimeEncryptionKeyNeeded;
-    private void OnPassphraseNeeded(OneTimeEncryptionKeyNeededEventArgs ea)
+    private void OnOneTimeEncryptionKeyNeeded(OneTimeEncryptionKeyNeededEventArgs ea)
     {
         OneTimeEncryptionKeyNeeded?.Invoke(this, ea);
     }
@@ -116,7 +116,7 @@ public class FennedorSessionManager : IFennedorSessionManager, IFennedorKeyProvi
     public string GetOneTimeEncryptionKey()
     {
         var ea = new OneTimeEncryptionKeyNeededEventArgs();
-        OnPassphraseNeeded(ea);
+        OnOneTimeEncryptionKeyNeeded(ea);
         return ea.OneTimeEncryptionKey;
     }
 
