@@ -130,7 +130,7 @@ namespace Security.Tests
 
             var secureMail = Encrypt(new[] { new FennedorRecipient(" Bob@Example.com ", bobRing) });
             var info = FennedorDecoder.GetMessageEncryptionInfo(new MemoryStream(secureMail));
-            Assert.False(info.HasPassprase);
+            Assert.False(info.HasPassphrase);
             Assert.Equal(new[] { aliceRing, bobRing }.Select(r => PgpUtils.KeyIdToString(PgpUtils.GetEncryptionKey(r).KeyId)).OrderBy(x => x),
                 info.EncryptionKeyIds.OrderBy(x => x));
 
@@ -146,7 +146,7 @@ namespace Security.Tests
             Assert.ThrowsAny<Exception>(() => Encrypt(keyless));
             Assert.Contains("no one time encryption key", Assert.ThrowsAny<Exception>(() => Encrypt(keyless, "  ")).Message);
             var withOtek = Encrypt(keyless, "otek-123");
-            Assert.True(FennedorDecoder.GetMessageEncryptionInfo(new MemoryStream(withOtek)).HasPassprase);
+            Assert.True(FennedorDecoder.GetMessageEncryptionInfo(new MemoryStream(withOtek)).HasPassphrase);
 
             var carol = new TestKeyProvider(Array.Empty<FennedorAccount>(), aliceRing);
             Assert.Throws<OtekRequiredException>(() => Decrypt(withOtek, carol));
@@ -161,7 +161,7 @@ namespace Security.Tests
             using var second = new MemoryStream();
             await encoder.EncodeAsync(new MemoryStream(Mail), second, alice, Array.Empty<IFennedorRecipient>());
             var secondInfo = FennedorDecoder.GetMessageEncryptionInfo(new MemoryStream(second.ToArray()));
-            Assert.False(secondInfo.HasPassprase);
+            Assert.False(secondInfo.HasPassphrase);
             Assert.Single(secondInfo.EncryptionKeyIds);
 
             // Files: same result through the file overloads.

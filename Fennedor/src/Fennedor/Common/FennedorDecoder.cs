@@ -189,6 +189,6 @@ public class FennedorDecoder
         // The decrypted body is discarded; only the packet information is read.
         using var outStream = new MemoryStream();
         message.Load(inputStream, outStream);
-        return FennedorMessageEncryptionInfo.FormPgpMessage(message);
+        return FennedorMessageEncryptionInfo.FromPgpMessage(message);
     }
 }
