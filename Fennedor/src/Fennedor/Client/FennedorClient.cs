@@ -374,24 +374,24 @@ namespace Fennedor.Client
         /// The key is wrapped for the master key before upload, so the account is created already
         /// in its organisation-protected form.
         /// </summary>
-        public Keys CreateOrganizationAccount(string username, string password, string organizationId, PgpPublicKey masterPublickKey)
+        public Keys CreateOrganizationAccount(string username, string password, string organizationId, PgpPublicKey masterPublicKey)
         {
             var passwordHash = FennedorKeyManagement.GetPasswordHash(username, password);
             var userKeys = FennedorKeyManagement.GenerateUserKeys(username, password);
 
-            ReEncryptUserKey(username, password, userKeys, masterPublickKey);
+            ReEncryptUserKey(username, password, userKeys, masterPublicKey);
 
             Send(new CreateOrganizationAccount { Address = username, PasswordHash = passwordHash, Keys = userKeys, OrganizationId = organizationId });
 
             return userKeys;
         }
 
-        public async Task<Keys> CreateOrganizationAccountAsync(string username, string password, string organizationId, PgpPublicKey masterPublickKey)
+        public async Task<Keys> CreateOrganizationAccountAsync(string username, string password, string organizationId, PgpPublicKey masterPublicKey)
         {
             var passwordHash = await FennedorKeyManagement.GetPasswordHashAsync(username, password);
             var userKeys = await FennedorKeyManagement.GenerateUserKeysAsync(username, password);
 
-            ReEncryptUserKey(username, password, userKeys, masterPublickKey);
+            ReEncryptUserKey(username, password, userKeys, masterPublicKey);
 
             await SendAsync(new CreateOrganizationAccount { Address = username, PasswordHash = passwordHash, Keys = userKeys, OrganizationId = organizationId });
 

@@ -4,7 +4,7 @@ using MimeKit;
 
 public class TransportMessageBuilder
 {
-    public static MimeMessage Build(string senderAddress, string senderKeyId, string subject, string secureMailFileName, string envelopFileName, string signatureFileName)
+    public static MimeMessage Build(string senderAddress, string senderKeyId, string subject, string secureMailFileName, string envelopeFileName, string signatureFileName)
     {
         var message = new MimeMessage();
         message.From.Add(MailboxAddress.Parse(senderAddress));
@@ -21,7 +21,7 @@ public class TransportMessageBuilder
         // Attachment names are fixed because SecureMailExtractor looks the secure mail up by
         // "fennedor.securemail".
         body.Attachments.Add(CreateAttachment(secureMailFileName, "fennedor.securemail"));
-        body.Attachments.Add(CreateAttachment(envelopFileName, "fennedor.envelope"));
+        body.Attachments.Add(CreateAttachment(envelopeFileName, "fennedor.envelope"));
         body.Attachments.Add(CreateAttachment(signatureFileName, "fennedor.signature"));
 
         message.Body = body.ToMessageBody();

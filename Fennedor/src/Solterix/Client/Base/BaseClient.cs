@@ -220,7 +220,7 @@ namespace Solterix.Client.Base
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
 
                 throw;
             }
@@ -238,7 +238,7 @@ namespace Solterix.Client.Base
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
 
                 throw;
             }
@@ -256,7 +256,7 @@ namespace Solterix.Client.Base
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
                 throw;
             }
         }
@@ -273,7 +273,7 @@ namespace Solterix.Client.Base
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
                 throw;
             }
         }
@@ -290,7 +290,7 @@ namespace Solterix.Client.Base
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
                 throw;
             }
         }
@@ -307,7 +307,7 @@ namespace Solterix.Client.Base
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
                 throw;
             }
 
@@ -319,7 +319,7 @@ namespace Solterix.Client.Base
         /// other than 401 records the message but leaves ConnectionStatus as it was; any other
         /// exception counts as a connection error.
         /// </summary>
-        private void HandleExeption(Exception ex)
+        private void HandleException(Exception ex)
         {
             while (ex is AggregateException)
                 ex = ex.InnerException;
@@ -454,12 +454,12 @@ namespace Solterix.Client.Base
                         return;
                     }
                 }
-                HandleExeption(webEx);
+                HandleException(webEx);
                 throw;
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
                 throw;
             }
         }
@@ -492,12 +492,12 @@ namespace Solterix.Client.Base
                         return;
                     }
                 }
-                HandleExeption(webEx);
+                HandleException(webEx);
                 throw;
             }
             catch (Exception ex)
             {
-                HandleExeption(ex);
+                HandleException(ex);
                 throw;
             }
         }
