@@ -20,9 +20,9 @@ public class TransportSignatureGenerator
         var streams = new List<Stream>();
         streams.Add(secureMailStream);
         streams.Add(envelopeDataStream);
-        var recipients = new List<int>();
+        var streamsToDispose = new List<int>();
         // Both streams are read from their current positions, so callers must rewind them first.
-        using var combinationStream = new CombinationStream(streams, recipients);
+        using var combinationStream = new CombinationStream(streams, streamsToDispose);
         
         var signer = new PgpDetachedSigner();
         signer.SetSigningInformation(
