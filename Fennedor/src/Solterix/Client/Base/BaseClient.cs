@@ -444,7 +444,7 @@ namespace Solterix.Client.Base
                 // A plain 401 means wrong credentials, so the user is asked again and the sign-in
                 // repeated. Two-factor errors are passed on so the caller can supply an auth code.
                 // This repeats for as long as the handler returns non-empty credentials.
-                if (webEx.StatusCode == 401 && webEx.ErrorCode != "TwoFactorAuthenticationRequired" && webEx.ErrorCode != "InvalidAuthCode")
+                if (webEx.StatusCode == (int)HttpStatusCode.Unauthorized && webEx.ErrorCode != "TwoFactorAuthenticationRequired" && webEx.ErrorCode != "InvalidAuthCode")
                 {
                     if (TryGetCredentials())
                     {
@@ -484,7 +484,7 @@ namespace Solterix.Client.Base
             {
                 // Same rule as the synchronous version: only a plain 401 prompts for new
                 // credentials and retries.
-                if (webEx.StatusCode == 401 && webEx.ErrorCode != "TwoFactorAuthenticationRequired" && webEx.ErrorCode != "InvalidAuthCode")
+                if (webEx.StatusCode == (int)HttpStatusCode.Unauthorized && webEx.ErrorCode != "TwoFactorAuthenticationRequired" && webEx.ErrorCode != "InvalidAuthCode")
                 {
                     if (TryGetCredentials())
                     {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -20,7 +21,7 @@ namespace Solterix.Client.Base
         /// </summary>
         public static RetryPolicy GetAuthorisationEnsuringPolicy(Func<bool> reAuthDelegate)
         {
-            return Policy.Handle<WebServiceException>(r => r.StatusCode == 401).Retry(1, (outcome, retryNumber, context) =>
+            return Policy.Handle<WebServiceException>(r => r.StatusCode == (int)HttpStatusCode.Unauthorized).Retry(1, (outcome, retryNumber, context) =>
             {
                 reAuthDelegate();
             });
@@ -28,7 +29,7 @@ namespace Solterix.Client.Base
 
         public static Polly.Retry.AsyncRetryPolicy GetAuthorisationEnsuringPolicyAsync(Func<Task<bool>> reAuthDelegate)
         {
-            return Polly.Policy.Handle<WebServiceException>(r => r.StatusCode == 401)
+            return Polly.Policy.Handle<WebServiceException>(r => r.StatusCode == (int)HttpStatusCode.Unauthorized)
                 .RetryAsync(1, async (outcome, retryNumber, context) =>
                 {
                     await reAuthDelegate();
@@ -66,7 +67,7 @@ namespace Solterix.Client.Base
         /// </summary>
         private static bool DefaultRetryPolicyExceptionFilter(System.Exception ex)
         {
-            var forceRetryStatus = new int[] { 502 };
+            var forceRetryStatus = new int[] { (int)HttpStatusCode.BadGateway };
             bool retry = false;
 
             if (ex is AggregateException)
