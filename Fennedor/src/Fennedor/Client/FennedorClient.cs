@@ -562,7 +562,6 @@ namespace Fennedor.Client
         {
             _log.LogTrace("Re-encrypt user key for {Username}", username);
             var updated = false;
-            var userPassword = password;
 
             if (masterPublicEncryptionKey == null)
             {
@@ -574,7 +573,7 @@ namespace Fennedor.Client
                     var passwordKey = FennedorKeyManagement.GetPasswordKey(username, password);
                     // The argument order is the reverse of the master-key path: the old password
                     // is the derived password key and the new one is the user password.
-                    EncryptUserKeyWithNewPassword(userKey, passwordKey, userPassword);
+                    EncryptUserKeyWithNewPassword(userKey, passwordKey, password);
                     userKey.PasswordKey = null;
                     updated = true;
                 }
@@ -602,7 +601,7 @@ namespace Fennedor.Client
                     if (userKey.PasswordKey == null)
                     {
                         _log.LogDebug("No password key found. Re-encrypt user key with password key");
-                        EncryptUserKeyWithNewPassword(userKey, userPassword, passwordKey);
+                        EncryptUserKeyWithNewPassword(userKey, password, passwordKey);
                         updated = true;
                     }
 

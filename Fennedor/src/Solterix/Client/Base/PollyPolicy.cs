@@ -73,7 +73,7 @@ namespace Solterix.Client.Base
             if (ex is AggregateException)
             {
                 _log.LogDebug("Use inner exception from: [{Name}] {Message}", ex.GetType().Name, ex.Message);
-                ex = (ex as AggregateException).InnerException;
+                ex = ex.InnerException;
             }
 
             if (ex is WebServiceException wEx)
