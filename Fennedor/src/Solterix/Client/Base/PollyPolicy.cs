@@ -39,22 +39,22 @@ namespace Solterix.Client.Base
         /// <summary>
         /// Waits 2^attempt seconds: with 3 retries the delays are 2, 4 and 8 seconds.
         /// </summary>
-        public static Polly.Policy GetDefaultRetryPolicy(int retryCounts)
+        public static Polly.Policy GetDefaultRetryPolicy(int retryCount)
         {
             return Polly.Policy.Handle<System.Exception>(DefaultRetryPolicyExceptionFilter)
             .WaitAndRetry(
-                retryCounts,
+                retryCount,
                 retryAttempt =>
                 {
                     return TimeSpan.FromSeconds(System.Math.Pow(2, retryAttempt));
                 });
         }
 
-        public static Polly.AsyncPolicy GetDefaultRetryPolicyAsync(int retryCounts)
+        public static Polly.AsyncPolicy GetDefaultRetryPolicyAsync(int retryCount)
         {
             return Polly.Policy.Handle<System.Exception>(DefaultRetryPolicyExceptionFilter)
             .WaitAndRetryAsync(
-                retryCounts,
+                retryCount,
                 retryAttempt =>
                 {
                     return TimeSpan.FromSeconds(System.Math.Pow(2, retryAttempt));
@@ -81,12 +81,12 @@ namespace Solterix.Client.Base
                 _log.LogError(ex, "Web Service Exception: [{StatusCode}] {Message}", wEx.StatusCode, wEx.Message);
                 retry = forceRetryStatus.Contains(wEx.StatusCode);
             }
-            else if (ex is HttpRequestException httpEx)
+            else if (ex is HttpRequestException)
             {
                 _log.LogError(ex, "HTTP Request Exception: {Message}", ex.Message);
                 retry = true;
             }
-            else if (ex is TaskCanceledException taskCanceledEx)
+            else if (ex is TaskCanceledException)
             {
                 _log.LogWarning("Timeout: {Message}", ex.Message);
                 retry = true;
