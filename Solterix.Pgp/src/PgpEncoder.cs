@@ -24,7 +24,7 @@ namespace Solterix.Pgp
 
         public string EncryptionPassword { get; set; }
 
-        public bool AmoredOutput { get; set; } = false;
+        public bool ArmoredOutput { get; set; } = false;
 
         private Stream _outputStream;
         public void SetSigningInformation(PgpSecretKey secretKey, string passphrase)
@@ -64,7 +64,7 @@ namespace Solterix.Pgp
         {
             PgpEncryptedDataGenerator encryptionDataGenerator = CreateEncryptionDataGenerator();
 
-            if (AmoredOutput)
+            if (ArmoredOutput)
             {
                 _outputStream = new ArmoredOutputStream(_outputStream);
             }
@@ -133,7 +133,7 @@ namespace Solterix.Pgp
                 encryptionStream.Close();
             }
 
-            if (AmoredOutput)
+            if (ArmoredOutput)
             {
                 _outputStream.Close();
             }

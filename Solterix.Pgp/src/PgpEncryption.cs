@@ -6,10 +6,10 @@ namespace Solterix.Pgp
 {
     public class PgpEncryption
     {
-        public static string EncryptString(string message, PgpPublicKey publicKey, bool amored = false)
+        public static string EncryptString(string message, PgpPublicKey publicKey, bool armored = false)
         {
             PgpEncoder encoder = new PgpEncoder();
-            encoder.AmoredOutput = amored;
+            encoder.ArmoredOutput = armored;
             encoder.EncryptionKeys.Add(publicKey);
 
             return EncryptString(message, encoder);
@@ -24,7 +24,7 @@ namespace Solterix.Pgp
                     encoder.Encode(inputStream, outputStream);
                     outputStream.Position = 0;
                     
-                    if (encoder.AmoredOutput)
+                    if (encoder.ArmoredOutput)
                     {
                         using (StreamReader reader = new StreamReader(outputStream))
                         {

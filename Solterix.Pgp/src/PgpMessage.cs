@@ -30,7 +30,7 @@ namespace Solterix.Pgp
         public bool Encrypted { get; private set; }
         public bool IntegrityProtected { get; private set; }
         public List<string> EncryptionKeyIds => GetEncryptionKeyIds();
-        public bool HasPassprase => _passwordBasedEncryptedData != null && _passwordBasedEncryptedData.Count > 0;
+        public bool HasPassphrase => _passwordBasedEncryptedData != null && _passwordBasedEncryptedData.Count > 0;
 
         public bool Compressed { get; private set; }
         public CompressionAlgorithmTag CompressionAlgorithm { get; private set; }

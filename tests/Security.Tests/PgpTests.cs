@@ -125,7 +125,7 @@ namespace Security.Tests
             var pgpMessage = new PgpMessage();
             using var output = new MemoryStream();
             pgpMessage.Load(new MemoryStream(message), output);
-            Assert.True(pgpMessage.HasPassprase);
+            Assert.True(pgpMessage.HasPassphrase);
             pgpMessage.Decrypt("letmein");
             Assert.True(pgpMessage.ProcessSignedData(Alice.Value.PublicKeyRing.GetPublicKey()).Single().SignatureValid);
 

@@ -53,7 +53,7 @@ public class SettingsFile : ISettings
         var text = Settings.ToJson();
         if (!string.IsNullOrEmpty(_encryptionKey))
         {
-            text = PgpEncryption.EncryptString(text, new PgpEncoder { EncryptionPassword = _encryptionKey, AmoredOutput = true });
+            text = PgpEncryption.EncryptString(text, new PgpEncoder { EncryptionPassword = _encryptionKey, ArmoredOutput = true });
         }
 
         File.WriteAllText(_filename, text);

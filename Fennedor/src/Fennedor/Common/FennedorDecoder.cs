@@ -46,7 +46,7 @@ public class FennedorDecoder
         var privateKey = await FindPrivateKey(message.EncryptionKeyIds);
         if (privateKey == null)
         {
-            if (message.HasPassprase)
+            if (message.HasPassphrase)
             {
                 if (string.IsNullOrEmpty(oneTimeEncryptionKey))
                 {

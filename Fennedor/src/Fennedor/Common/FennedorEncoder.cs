@@ -15,7 +15,7 @@ public class FennedorEncoder
             EnableCompression = true,
             EnableSigning = true,
             EnableIntegrityCheck = true,
-            AmoredOutput = false
+            ArmoredOutput = false
         };
     }
 

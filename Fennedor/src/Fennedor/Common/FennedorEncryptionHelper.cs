@@ -48,7 +48,7 @@ public static class FennedorEncryptionHelper
         {
             EnableCompression = true,
             EnableIntegrityCheck = true,
-            AmoredOutput = false
+            ArmoredOutput = false
         };
     }
 }

@@ -16,7 +16,7 @@ public class FennedorMessageEncryptionInfo
         return new FennedorMessageEncryptionInfo
         {
             EncryptionKeyIds = message.EncryptionKeyIds.ToList(),
-            HasPassphrase = message.HasPassprase
+            HasPassphrase = message.HasPassphrase
         };
     }
 }
